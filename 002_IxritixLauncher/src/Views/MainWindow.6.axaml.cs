@@ -1,0 +1,145 @@
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Ixritix.Distribution;
+using Ixritix.Launcher.ViewModels;
+using Glyph = Avalonia.Controls.Shapes.Path;
+
+namespace Ixritix.Launcher.Views;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>One test pilot in the list: the name, a button to remove it, and why it was refused.</summary>
+    public static IDataTemplate TestPilotTemplate { get; } =
+        new FuncDataTemplate<object>((_, scope) => BuildTestPilotRow(scope));
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        // Tunnel routing lets the window see Enter before the text box handles it, so Enter in a
+        // form field can run the matching command.
+        AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    public void FocusServerInput()
+    {
+        ServerName.Focus();
+        ServerName.CaretIndex = ServerName.Text?.Length ?? 0;
+    }
+
+    public static async Task<string?> PickFolderAsync(Window owner)
+    {
+        var folder = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = "Choose your Founders Reach",
+            AllowMultiple = false,
+        });
+        var path = folder.FirstOrDefault()?.TryGetLocalPath();
+        // Only a folder that holds the game program counts; a cancelled pick or any other folder
+        // gives null.
+        return Directory.Exists(path) && File.Exists(Path.Combine(path, Inventory.GameProgram)) ? path : null;
+    }
+
+    public static async Task<string?> PickZipAsync(Window owner)
+    {
+        var files = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Choose the build you were sent",
+            AllowMultiple = false,
+            FileTypeFilter = [new FilePickerFileType("Build (.zip)") { Patterns = ["*.zip"] }],
+        });
+        // Null when the pick is cancelled or the file has no local path.
+        return files.FirstOrDefault()?.TryGetLocalPath();
+    }
+
+    private static Control BuildTestPilotRow(INameScope scope)
+    {
+        var name = new TextBox
+        {
+            Name = "TestPilotName",
+            PlaceholderText = "Pilot name",
+            VerticalContentAlignment = VerticalAlignment.Center,
+        };
+        // The row is built in code, so the name is registered in the template scope to keep it
+        // findable as "TestPilotName".
+        scope.Register("TestPilotName", name);
+        name.Bind(TextBox.TextProperty, new Binding("Name"));
+
+        var remove = new Button
+        {
+            Classes = { "icon" },
+            Content = new Glyph
+            {
+                Classes = { "glyph" },
+                Data = Geometry.Parse("M2.5 4h11M6 4V2.5h4V4M4 4l.7 9.5h6.6L12 4M6.6 6.5v5M9.4 6.5v5"),
+            },
+        };
+        Grid.SetColumn(remove, 2);
+        ToolTip.SetTip(remove, "Remove pilot");
+        // An empty binding passes the row's own pilot as the parameter, so the command knows which
+        // pilot to remove.
+        remove.Bind(Button.CommandParameterProperty, new Binding());
+        // The row's DataContext is the pilot, so the command is taken from the window's view
+        // model.
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveTestPilotCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
+        });
+
+        // Name fills the space, a 6 px gap follows, then a 30 px column for the remove button.
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,6,30") };
+        row.Children.Add(name);
+        row.Children.Add(remove);
+
+        var refusal = new TextBlock { Classes = { "refusal" } };
+        refusal.Bind(TextBlock.TextProperty, new Binding("Refusal"));
+        // The refusal line takes no space unless the pilot has one.
+        refusal.Bind(Visual.IsVisibleProperty, new Binding("HasRefusal"));
+
+        var panel = new StackPanel
+        {
+            Margin = new Thickness(0, 6, 0, 0),
+            Spacing = 4,
+        };
+        panel.Children.Add(row);
+        panel.Children.Add(refusal);
+        return panel;
+    }
+
+    /// <summary>Keyboard support for the source and server forms.</summary>
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        // Only Enter is handled, and only while the window's DataContext is the main view model.
+        if (VisualRoot is not Window { DataContext: MainViewModel vm } || e.Key != Key.Enter)
+        {
+            return;
+        }
+
+        switch (e.Source as Control)
+        {
+            case TextBox { Name: "FoldersPath" }:
+                // Enter in the folder box confirms that source, as the confirm button would.
+                Keyboard.Execute(vm.ConfirmFolderSource);
+                e.Handled = true;
+                break;
+
+            case TextBox { Name: "ZipPath" }:
+                Keyboard.Execute(vm.ConfirmZipSource);
+                e.Handled = true;
+                break;
+
+            // Enter in either server field adds the server.
+            case TextBox { Name: "ServerName" } or TextBox { Name: "ServerAddress" }:
+                Keyboard.Execute(vm.AddServerCommand);
+                e.Handled = true;
+                break;
+        }
+    }
+}
