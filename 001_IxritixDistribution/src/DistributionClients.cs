@@ -27,7 +27,7 @@ public sealed class DirectoryClient : IDisposable
             var directory = await DistributionJson.ParseLauncherDirectoryAsync(remote, cancellationToken);
             // The catalogue is saved only after it parses, so an invalid response never replaces a
             // good saved copy.
-            await FileOperations.WriteFileAtomicallyAsync(paths.DirectoryPath, remote, cancellationToken);
+            paths.AtomicText(paths.DirectoryCache, remote);
             return new DirectoryFetchResult(directory, true, "");
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
@@ -35,7 +35,7 @@ public sealed class DirectoryClient : IDisposable
             message = exception.Message;
             // When the fetch fails, the saved copy is returned with the error message; the error
             // is rethrown only when no copy can be read.
-            var cached = await DistributionJson.ReadLauncherDirectoryAsync(paths.DirectoryPath, cancellationToken);
+            var cached = await DistributionJson.ReadLauncherDirectoryAsync(paths.DirectoryCache, cancellationToken);
             if (cached != null) return new DirectoryFetchResult(cached, false, message);
             throw;
         }

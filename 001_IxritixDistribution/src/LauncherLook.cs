@@ -12,13 +12,13 @@ public sealed record LauncherLook(
 	Exception? Error = null)
 {
 	/// <summary>
-	/// A problem or error makes the state Unknown even when Available is true; otherwise Available
-	/// decides between Available and Current.
+	/// A problem or error makes the state Failed even when Available is true; otherwise Available
+	/// decides between Newer and Same.
 	/// </summary>
 	public LauncherLookState State { get; init; } =
-		Problem is not null || Error is not null ? LauncherLookState.Unknown
-		: Available ? LauncherLookState.Available
-		: LauncherLookState.Current;
+		Problem is not null || Error is not null ? LauncherLookState.Failed
+		: Available ? LauncherLookState.Newer
+		: LauncherLookState.Same;
 
 	public Uri? DownloadUrl { get; init; }
 }

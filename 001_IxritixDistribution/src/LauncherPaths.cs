@@ -23,6 +23,12 @@ public sealed class LauncherPaths {
 	}
 
 	public string Root { get; }
+
+	/// <summary>Where the server directory is fetched from; the setting IXRITIX_DIRECTORY_URL overrides it.</summary>
+	public static Uri DirectoryUrl => new(
+		Environment.GetEnvironmentVariable("IXRITIX_DIRECTORY_URL") is { Length: > 0 } url
+			? url
+			: "https://files.foundersreach.example/directory.json");
 	public string Builds => Path.Combine(Root, "builds");
 	public string Staging => Path.Combine(Root, "staging");
 	public string Logs => Path.Combine(Root, "logs");

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json;
 
 namespace Ixritix.Distribution;
@@ -83,58 +82,62 @@ public sealed partial class LauncherUpdate
         }
     }
 
+    /// <summary>
+    /// Whether the launcher published for this OS is another file than the running one, its size
+    /// and where it downloads from; a failure comes back with its reason.
+    /// </summary>
     public async Task<LauncherLook> LookAsync(
         Uri launcherBase,
         string runningPath,
         IEnumerable<string>? arguments = null,
         CancellationToken ct = default)
     {
-        var key = await fetcher.launchers.KeyAsync(ct);
-        var record = await fetcher.GetJsonAsync(
-            new Uri(launcherBase, $"launcher/{runningPath}.json"),
-            LauncherJsonContext.Default.LauncherRecord,
-            ct);
-        // Validation happens before any local hashing, so a record that fails its signature or
-        // path check never reaches the running file.
-        record.Validate(key, runningPath);
-        return new LauncherLook(
-            record,
-            await RunningFile(LauncherFetch.Child(runningPath), ct),
-            arguments);
+        try
+        {
+            var record = await PublishedAsync(launcherBase, ct);
+            if (record == null)
+                return new LauncherLook(false) { State = LauncherLookState.NotPublished };
+            var running = await RunningFile(Path.GetFullPath(runningPath), ct);
+            return new LauncherLook(running != (record.Size, record.Sha256), record.Size)
+            {
+                DownloadUrl = Fetcher.Resolve(launcherBase, record.Path),
+            };
+        }
+        catch (Exception e) when (!(e is OperationCanceledException && ct.IsCancellationRequested))
+        {
+            return new LauncherLook(false, 0, e.Message, e);
+        }
     }
 
     /// <summary>
-    /// Returns a rollback when a journal exists and recovery reports false; otherwise reports the
-    /// launcher size, flagged true only when this instance already hashed it.
+    /// At start: finishes or rolls back a replacement an earlier run left. Updated when the
+    /// running file is the new launcher the journal names; RestartNeeded when recovery moved
+    /// another launcher onto the running path.
     /// </summary>
     public async Task<LauncherSettled> SettleAsync(
         string runningPath,
         CancellationToken ct = default)
     {
-        var original = LauncherFetch.Child(runningPath);
-        var journal = LauncherFetch.Child(runningPath + ".update.json");
-        var extension = windows ? ".exe" : "";
-        var update = LauncherFetch.Child(runningPath + ".update" + extension);
-        // Recovery may already have finished and left no journal. Check the
-        // cache only after confirming that no replacement is in flight.
-        if (File.Exists(journal))
+        var path = Path.GetFullPath(runningPath);
+        try
         {
-            var recovered = await RecoverAsync(original, ct);
-            if (!recovered)
-            {
-                // Dropping both cache entries forces the next look to hash whatever file now sits
-                // at each path.
-                runningFiles.Remove(original);
-                runningFiles.Remove(update);
-                return new LauncherRolledBack(update);
-            }
+            var journal = path + ".update.json";
+            var updated = File.Exists(journal)
+                && await ReadJournal(journal, ct) is var state
+                && await Matches(path, state.NewSize, state.NewHash, ct);
+            var moved = await RecoverAsync(path, ct);
+            return new LauncherSettled(updated, moved);
         }
-
-        if (runningFiles.TryGetValue(original, out var cached)) return new LauncherSettled(cached.Size, true);
-
-        return new LauncherSettled(new FileInfo(original).Length, false);
+        catch (Exception e) when (!(e is OperationCanceledException && ct.IsCancellationRequested))
+        {
+            return new LauncherSettled(false, false, e.Message, e);
+        }
     }
 
+    /// <summary>
+    /// Downloads the published launcher beside the running one as .update, verified by size and
+    /// hash, writes the journal and swaps it in; the answer asks for a restart into the path.
+    /// </summary>
     public async Task<LauncherUpdateResult> CheckAsync(
         Uri launcherBase,
         string runningPath,
@@ -142,116 +145,76 @@ public sealed partial class LauncherUpdate
         CancellationToken ct = default,
         Action<long>? received = null)
     {
-        // Any half finished swap is resolved before the record is fetched, so the running file
-        // hashed below is the settled one.
-        await RecoverAsync(LauncherFetch.Child(runningPath), ct);
-
-        var look = await LookAsync(launcherBase, runningPath, arguments, ct);
-        if (!look.Compatible) return new LauncherUpdateUnsupported(
-            look.LauncherVersion,
-            look.WorldsVersion,
-            look.Arguments);
-        if (look.Current) return new LauncherCurrent();
-
-        var record = look.Record!;
-        var running = record.Platforms[look.Arguments!.Platform];
-        var path = LauncherFetch.Child(running.Path);
-        var journal = path + ".update.json";
-        var update = path + ".update" + record.Extension;
-        // The tag pairs version and platform, so a partial download from another version or
-        // platform is not resumed as this one.
-        var tag = new EntityTagHeaderValue(
-            $"\"{record.LauncherVersion}-{look.Arguments!.Platform}\"");
-        // Progress counts bytes sent, not launcher versions, so resuming never
-        // regresses the value shown to the user.
-        var progress = fetcher.CountProgress(received);
-
-        foreach (var step in LauncherCleanup.Steps)
-            CheckPath(path + step);
-        // A leftover candidate is discarded before any journal is read, so the fetch below always
-        // starts from a path it owns.
-        if (File.Exists(update)) await DiscardPartialAsync(update, ct);
-
-        // Resume moves only its descriptor, never `update`. That keeps the
-        // obsolete-artifact fallback above free to remove the path safely. Give
-        // a live partial file to the fetcher only after this file is gone.
-        if (File.Exists(journal))
+        var path = Path.GetFullPath(runningPath);
+        try
         {
-            // This journal is only validated here; a missing, null or malformed one stops the
-            // check before anything is downloaded.
-            var state = JsonSerializer.Deserialize(
-                await File.ReadAllTextAsync(journal, ct),
-                DistributionJsonContext.Default.Replacement)
-                ?? throw new InvalidDataException("Empty launcher replacement journal.");
-            DistributionJson.ValidateHash(state.OldHash);
-            DistributionJson.ValidateHash(state.NewHash);
-            if (state.OldSize <= 0 || state.NewSize <= 0)
-                throw new InvalidDataException("Invalid launcher replacement sizes.");
+            // Any half finished swap is resolved before the record is fetched, so the running file
+            // hashed below is the settled one.
+            if (await RecoverAsync(path, ct))
+                return new LauncherUpdateResult(true, path);
+
+            var record = await PublishedAsync(launcherBase, ct);
+            var running = await RunningFile(path, ct);
+            if (record == null || running == (record.Size, record.Sha256))
+                return new LauncherUpdateResult(false, null);
+
+            var update = path + ".update";
+            await fetcher.FetchAsync(Fetcher.Resolve(launcherBase, record.Path), update, record.Size, record.Sha256, received, null, ct);
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(update, File.GetUnixFileMode(path));
+            checkpoint?.Invoke(LauncherUpdateStep.Downloaded);
+
+            var state = new Replacement(running.Size, running.Hash, record.Size, record.Sha256);
+            LauncherFileSystem.AtomicText(Path.GetDirectoryName(path)!, path + ".update.json",
+                DistributionJson.Serialize(state));
+            checkpoint?.Invoke(LauncherUpdateStep.JournalSaved);
+            await Finish(path, state, ct);
+            return new LauncherUpdateResult(true, path);
+        }
+        catch (Exception e) when (!(e is OperationCanceledException && ct.IsCancellationRequested))
+        {
+            return new LauncherUpdateResult(false, null, e.Message, e);
+        }
+    }
+
+    /// <summary>
+    /// The record FileHostStore.PublishLauncher wrote for this OS, or null when the file host has
+    /// none.
+    /// </summary>
+    private async Task<LauncherRecord?> PublishedAsync(Uri launcherBase, CancellationToken ct)
+    {
+        string text;
+        try
+        {
+            text = await fetcher.GetTextAsync(
+                Fetcher.Resolve(launcherBase, $"launcher/{(windows ? "windows" : "linux")}.json"), null, ct);
+        }
+        catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            return null;
         }
 
-        string? verified = null;
-        var plan = await LauncherFetch.ReplaceAsync(
-            path,
-            running.Size,
-            running.Sha256,
-            record.Launcher.Platforms[look.Arguments!.Platform].Size,
-            async ct =>
-            {
-                verified = await fetcher.FetchFileAsync(
-                    new Uri(launcherBase, running.Url),
-                    update,
-                    record.Launcher.Platforms[look.Arguments!.Platform].Size,
-                    ct,
-                    tag,
-                    progress,
-                    true,
-                    // Running code is limited to the maximum launcher size. A
-                    // crafted manifest size must not become a local memory DoS.
-                    maxSize: LauncherFetch.MaxFileSize);
-                // A download whose hash differs from the signed record is removed at once, so it
-                // can never be picked up later as a verified candidate.
-                if (verified != record.Launcher.Platforms[look.Arguments!.Platform].Sha256)
-                {
-                    await DiscardPartialAsync(update, ct);
-                    throw new InvalidDataException("Launcher hash mismatch.");
-                }
-            },
-            () => runningFiles.TryGetValue(path, out var cached) ? cached : null,
-            LauncherCleanup.Obsolete,
-            launcher => NotRunning(launcher, assumeCurrent: false),
-            new LauncherArtifactHooks(ct =>
-                ValueTask.FromResult((RemoteFiles.Present(path), verified))),
-            ct,
-            LauncherFetch.YieldFreeze);
+        LauncherRecord record;
+        try { record = DistributionJson.Deserialize<LauncherRecord>(text); }
+        catch (JsonException e) { throw new InvalidDataException("Invalid launcher record.", e); }
+        DistributionJson.ValidateRelativePath(record.Path);
+        DistributionJson.ValidateHash(record.Sha256);
+        if (!record.Path.StartsWith("launcher/", StringComparison.Ordinal) || record.Size <= 0)
+            throw new InvalidDataException("Invalid launcher record.");
+        return record;
+    }
 
-        // A rolled back plan still leaves its artifact on disk; it is removed before reporting the
-        // launcher as current.
-        if (plan is ReplacementRollback rollback) await DiscardPartialAsync(rollback.Artifact, ct);
-        if (plan is not ReplacementInstall install) return new LauncherCurrent();
-
-        // A stale verified download can still be redirected onto a newly
-        // running executable before a crash. Validate the journal-derived pair too.
-        var original = runningFiles.TryGetValue(path, out var observed)
-            ? observed
-            : (await new FileInfo(path).OpenReadAsync(ct, FileShare.ReadWrite | FileShare.Delete))
-                .Using(f => Fetcher.HashAsync(f, ct));
-        // TryAdd keeps any entry another caller added meanwhile, so the cache never throws on a
-        // duplicate here.
-        runningFiles.TryAdd(path, original);
-        var observedUpdate = await new FileInfo(update).OpenReadAsync(ct)
-            .Using(f => Fetcher.HashAsync(f, ct));
-        // Both the running file and the candidate must match the plan exactly; any other pair
-        // stops before the journal is written.
-        if (original != (install.Original.Size, install.Original.Hash)
-            || observedUpdate != (install.Candidate.Size, install.Candidate.Hash))
-            throw new InvalidDataException("Launcher replacement files failed verification.");
-        return await InstallAsync(
-            journal,
-            path,
-            update,
-            record.Launcher.Platforms[look.Arguments!.Platform].Size,
-            verified!,
-            ct);
+    private static async Task<Replacement> ReadJournal(string journal, CancellationToken ct)
+    {
+        var state = JsonSerializer.Deserialize(
+            await File.ReadAllTextAsync(journal, ct),
+            DistributionJsonContext.Default.Replacement)
+            ?? throw new InvalidDataException("Empty launcher replacement journal.");
+        DistributionJson.ValidateHash(state.OldHash);
+        DistributionJson.ValidateHash(state.NewHash);
+        if (state.OldSize <= 0 || state.NewSize <= 0)
+            throw new InvalidDataException("Invalid launcher replacement sizes.");
+        return state;
     }
 
     // Recovery and interrupted installation use the same journal checks.
@@ -275,14 +238,7 @@ public sealed partial class LauncherUpdate
             Sweep(path);
             return false;
         }
-        var state = JsonSerializer.Deserialize(
-            await File.ReadAllTextAsync(journal, ct),
-            DistributionJsonContext.Default.Replacement)
-            ?? throw new InvalidDataException("Empty launcher replacement journal.");
-        DistributionJson.ValidateHash(state.OldHash);
-        DistributionJson.ValidateHash(state.NewHash);
-        if (state.OldSize <= 0 || state.NewSize <= 0)
-            throw new InvalidDataException("Invalid launcher replacement sizes.");
+        var state = await ReadJournal(journal, ct);
 
         // Order matters: the new hash is checked first, so a launcher that is already installed is
         // never mistaken for one needing restore.

@@ -54,6 +54,24 @@ public sealed record ServerStatus(
         return true;
     }
 
+    /// True for a reply this build speaks that echoes `nonce`, and its status. A reply
+    /// whose JSON does not read, or names no build, is not one of ours.
+    public static bool TryDecodeReply(ReadOnlySpan<byte> bytes, ulong nonce, out ServerStatus reply)
+    {
+        reply = null!;
+        if (!HasHeader(bytes, "RHSR"u8) || BinaryPrimitives.ReadUInt64LittleEndian(bytes[5..]) != nonce) return false;
+        try
+        {
+            if (JsonSerializer.Deserialize(bytes[HeaderSize..], ServerStatusJsonContext.Default.ServerStatus) is not { Build: not null } status) return false;
+            reply = status;
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
     /// A reply carrying this status as JSON, echoing `nonce`.
     public byte[] EncodeReply(ulong nonce = 0) {
         // Unstable is left out of the JSON while it is false.
