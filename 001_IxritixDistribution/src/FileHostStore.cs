@@ -26,7 +26,10 @@ public sealed class FileHostStore
     public BuildRecord ReadBuild(string id)
     {
         CheckFormat(); BuildId.Validate(id);
-        var build=DistributionJson.Read<BuildRecord>(Path.Combine(Root,"builds",id,"build.json"));
+        return ValidateBuild(DistributionJson.Read<BuildRecord>(Path.Combine(Root,"builds",id,"build.json")),id);
+    }
+    internal static BuildRecord ValidateBuild(BuildRecord build,string id)
+    {
         // Only unencoded builds with at least one part are accepted. A record whose id differs
         // from its folder is refused.
         if(build.Build!=id||build.Encoding!="none"||build.Parts==null||build.Parts.Count==0)throw new InvalidDataException("Invalid or unsupported build record.");
@@ -38,7 +41,10 @@ public sealed class FileHostStore
     {
         var build=ReadBuild(id);
         if(!build.Parts.TryGetValue(part,out var manifestPath))throw new InvalidDataException("Build has no "+part+" part.");
-        var manifest=DistributionJson.Read<Manifest>(Path.Combine(Root,"builds",id,manifestPath));
+        return ValidateManifest(DistributionJson.Read<Manifest>(Path.Combine(Root,"builds",id,manifestPath)),id,part);
+    }
+    internal static Manifest ValidateManifest(Manifest manifest,string id,string part)
+    {
         DistributionJson.Validate(manifest);
         if(manifest.Build!=id||manifest.Part!=part)throw new InvalidDataException("Manifest identity differs from build.");
         return manifest;
