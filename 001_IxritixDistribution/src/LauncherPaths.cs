@@ -180,6 +180,12 @@ public sealed class LauncherSettings {
 		set => player.LastServer = value;
 	}
 
+	/// <summary>Whether the game starts by itself once a build the pilot asked for is in place.</summary>
+	public bool StartAfterUpdate {
+		get => player.StartAfterUpdate;
+		set => player.StartAfterUpdate = value;
+	}
+
 	public Dictionary<string, string> LastSeenBuilds => State.LastSeenBuilds;
 
 	public void Save() {
@@ -195,6 +201,7 @@ public sealed class LauncherSettings {
 		public string PilotName { get; set; } = "";
 		public LaunchSwitches Switches { get; set; } = new(false, false, false);
 		public string? LastServer { get; set; }
+		public bool StartAfterUpdate { get; set; }
 	}
 }
 

@@ -20,7 +20,7 @@ using Ixritix.Launcher.Samples;
 using Ixritix.Launcher.Views;
 using Ixritix.Launcher.Work;
 
-public sealed class App : Application
+public sealed partial class App : Application
 {
 	static readonly TimeSpan StatusInterval = TimeSpan.FromSeconds(15);
 
@@ -30,11 +30,6 @@ public sealed class App : Application
 
 	// A sample to open instead of the real window; when it is not set, the real launcher opens.
 	internal static string?		StartSample;
-
-	public override void Initialize()
-	{
-		AvaloniaXamlLoader.Load(this);
-	}
 
 	public override void OnFrameworkInitializationCompleted()
 	{

@@ -88,6 +88,7 @@ public static class SampleStates
                 launcher.Transferring = true;
                 launcher.TransferLabel = "Updating";
                 launcher.TransferBuild = dev.Build;
+                launcher.TransferServer = dev;
                 // Example: 239 MB of 412 MB at 20 MB/s, so 58 % done with 173 MB left, about nine
                 // seconds.
                 launcher.Transfer = new Transfer(239_000_000, 412_000_000, 20_000_000);

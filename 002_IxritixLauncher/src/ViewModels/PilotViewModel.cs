@@ -1,5 +1,6 @@
 using System;
 
+using Ixritix.Distribution;
 using Ixritix.Launcher;
 
 namespace Ixritix.Launcher.ViewModels;
@@ -41,7 +42,7 @@ public sealed class PilotViewModel : ViewModelBase
     }
 
     /// <summary>Why the name is refused; empty when it is fine.</summary>
-    public string Refusal => PilotNameRule.Refusal(Name) ?? "";
+    public string Refusal => GameStart.PilotNameProblem(Name) ?? "";
 
     public bool HasRefusal => Refusal.Length > 0;
 

@@ -15,7 +15,7 @@ public sealed class SampleActions : ILauncherActions
     {
         // The address stands in as the name, and the row shows as being checked, since nothing
         // here contacts a server.
-        var row = new ServerRowViewModel { Name = address, Address = address, Health = ServerHealth.Checking };
+        var row = new ServerRowViewModel { Name = address, Address = address, Health = ServerHealth.Unknown };
         vm.Servers.Add(row);
         vm.SelectedServer = row;
     }

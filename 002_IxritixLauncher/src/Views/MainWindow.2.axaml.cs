@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Ixritix.Distribution;
-using Ixritix.Launcher.Logic;
 
 using AvaloniaApplication = Avalonia.Application;
 
@@ -18,40 +17,25 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // Each list gets the template built in code for its rows.
+        ServerCards.ItemTemplate = AppCardTemplate;
+        HostServers.ItemTemplate = AddedServers.ItemTemplate = CreateServerRowTemplate();
+        TestPilots.ItemTemplate = TestPilotTemplate;
 #if DEBUG
         this.AttachDevTools();
 #endif
-        Closed += (_, _) =>
-        {
-            if (AvaloniaApplication.Current is App app)
-            {
-                app.Keepalive.Release();
-                app.Shutdown();
-            }
-        };
+        SizeChanged += (_, e) => Fit(e.NewSize.Width);
         PointerPressed += (_, e) =>
         {
             if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
                 BeginMoveDrag(e);
         };
-
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
-            && AvaloniaApplication.Current?.ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark)
-        {
-            if (!InIxritixHost())
-                Content = new NSVisualEffectView { Child = (Control)Content! };
-        }
-        else if (TryExtendGlassBelow())
-            Background = Brushes.Transparent;
+        // Tunnel routing lets the window see Enter before the text box handles it, so Enter in a
+        // form field can run the matching command.
+        AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
     }
 
     internal static bool InIxritixHost() =>
         Environment.GetEnvironmentVariable("IS_IXRITIX_HOST") is "1" or "true"
         && Environment.GetEnvironmentVariable("UIDRIVEN") != "noupdate";
-
-    bool TryExtendGlassBelow() =>
-        GlassWindow.TryGlassWindow(
-            TryGetPlatformHandle()?.Handle ?? IntPtr.Zero,
-            new NSApplication.GlassBelow(0 / RenderScaling, 248, 20, 47),
-            err => Trace.WriteLine($"glass: {err}"));
 }

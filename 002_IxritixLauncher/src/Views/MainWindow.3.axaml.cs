@@ -10,12 +10,6 @@ namespace Ixritix.Launcher.Views;
 
 public sealed partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        // Loads the paired XAML into this window; child controls exist only after this call.
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static DataTemplate CreateServerRowTemplate()
     {
         // Applies only to ServerRowViewModel items; the factory runs once per row, so every row
@@ -24,7 +18,7 @@ public sealed partial class MainWindow : Window
         {
             DataType = typeof(ServerRowViewModel),
             Content = (Func<IServiceProvider, object>)(_ =>
-                new TemplateResult<Control>(BuildServerRow(), new NameScope()))
+                new TemplateResult<Control>(ServerRow.Build(), new NameScope()))
         };
     }
 }

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -10,9 +11,9 @@ using Avalonia.Media.Immutable;
 namespace Ixritix.Launcher.Views;
     public sealed partial class MainWindow : Window
     {
-        private partial class XamlClosure_2 {
+        private static class ServerRow {
             // Server row: Avalonia.Controls.Border
-            public static object Build_2(IServiceProvider services) {
+            public static Control Build() {
                 // Builds one server row; the row's DataContext is a server item, while the select,
                 // cancel and remove commands live on the window's view model and are reached
                 // through WindowCommand.
@@ -29,7 +30,7 @@ namespace Ixritix.Launcher.Views;
                 // The whole row is one button, so clicking anywhere outside the inner cancel and
                 // remove buttons selects the server.
                 var pick = new Button { Classes = { "pick", "line" } };
-                pick.BindClass("picked", new Binding("IsSelected"), null);
+                pick.BindClass("picked", new Binding("Picked"), null);
                 // An empty Binding passes the row's own DataContext, so the select command
                 // receives the server item itself.
                 pick.Bind(Button.CommandParameterProperty, new Binding());
@@ -56,8 +57,8 @@ namespace Ixritix.Launcher.Views;
                 };
                 // Both classes are bound separately, so a server that is neither online nor
                 // offline gets neither style.
-                health.BindClass("up", new Binding("IsOnline"), null);
-                health.BindClass("down", new Binding("IsOffline"), null);
+                health.BindClass("up", new Binding("IsUp"), null);
+                health.BindClass("down", new Binding("IsDown"), null);
                 line.Children.Add(health);
 
                 var titleStack = new StackPanel
@@ -97,7 +98,7 @@ namespace Ixritix.Launcher.Views;
                 };
                 Grid.SetColumn(plainHttpNote, 1);
                 nameScope.Register("PlainHttpNote", plainHttpNote);
-                plainHttpNote.Bind(Visual.IsVisibleProperty, new Binding("IsPlainHttp"));
+                plainHttpNote.Bind(Visual.IsVisibleProperty, new Binding("PlainHttp"));
                 ToolTip.SetTip(plainHttpNote, "Unprotected download");
                 plainHttpNote.Child = new Path
                 {
@@ -126,9 +127,9 @@ namespace Ixritix.Launcher.Views;
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
                 pilotCount.Bind(TextBlock.TextProperty, new Binding("PilotsText"));
-                // Player count and status text are bound to IsOnline and its negation, so exactly
+                // Player count and status text are bound to IsUp and its negation, so exactly
                 // one of the two shows in the same panel.
-                pilotCount.Bind(Visual.IsVisibleProperty, new Binding("IsOnline"));
+                pilotCount.Bind(Visual.IsVisibleProperty, new Binding("IsUp"));
                 pilots.Children.Add(pilotCount);
 
                 var downText = new TextBlock
@@ -138,8 +139,8 @@ namespace Ixritix.Launcher.Views;
                     HorizontalAlignment = HorizontalAlignment.Right,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                downText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-                downText.Bind(Visual.IsVisibleProperty, new Binding("!IsOnline"));
+                downText.Bind(TextBlock.TextProperty, new Binding("HealthText"));
+                downText.Bind(Visual.IsVisibleProperty, new Binding("!IsUp"));
                 pilots.Children.Add(downText);
 
                 var build = new Panel { Classes = { "build" } };
@@ -153,8 +154,8 @@ namespace Ixritix.Launcher.Views;
                     Classes = { "figure" }
                 };
                 buildText.Bind(TextBlock.TextProperty, new Binding("BuildText"));
-                // The build stays visible for incompatible servers, only dimmed.
-                buildText.BindClass("dim", new Binding("!IsCompatible"), null);
+                // The build stays visible for a server that is not up, only dimmed.
+                buildText.BindClass("dim", new Binding("!IsUp"), null);
                 build.Children.Add(buildText);
 
                 var install = new Panel { Classes = { "install" } };
@@ -162,9 +163,6 @@ namespace Ixritix.Launcher.Views;
                 line.Children.Add(install);
 
                 var installState = new Panel();
-                // While resolving, the whole install column is hidden; the inner states are only
-                // shown once resolution is done.
-                installState.Bind(Visual.IsVisibleProperty, new Binding("!IsResolving"));
                 install.Children.Add(installState);
 
                 var installed = new StackPanel
@@ -174,7 +172,7 @@ namespace Ixritix.Launcher.Views;
                 };
                 // The install states below each have their own flag and share one Panel, so they
                 // overlap; the item has to keep at most one of them true at a time.
-                installed.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+                installed.Bind(Visual.IsVisibleProperty, new Binding("ShowsOnThisPc"));
                 installed.Children.Add(new Path
                 {
                     Classes = { "glyph", "green" },
@@ -194,7 +192,7 @@ namespace Ixritix.Launcher.Views;
                     Orientation = Orientation.Horizontal,
                     Spacing = 6
                 };
-                download.Bind(Visual.IsVisibleProperty, new Binding("NeedsDownload"));
+                download.Bind(Visual.IsVisibleProperty, new Binding("ShowsDownload"));
                 download.Children.Add(new Path
                 {
                     Classes = { "glyph", "text" },
@@ -207,7 +205,7 @@ namespace Ixritix.Launcher.Views;
                     FontSize = 14,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                downloadSize.Bind(TextBlock.TextProperty, new Binding("DownloadSizeText"));
+                downloadSize.Bind(TextBlock.TextProperty, new Binding("DownloadText"));
                 download.Children.Add(downloadSize);
                 installState.Children.Add(download);
 
@@ -216,14 +214,14 @@ namespace Ixritix.Launcher.Views;
                     Orientation = Orientation.Horizontal,
                     Spacing = 2
                 };
-                progress.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
+                progress.Bind(Visual.IsVisibleProperty, new Binding("ShowsDownloading"));
                 var progressText = new TextBlock
                 {
                     Classes = { "figure" },
                     FontSize = 14,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+                progressText.Bind(TextBlock.TextProperty, new Binding("PercentText"));
                 progress.Children.Add(progressText);
 
                 var rowCancel = new Button
@@ -234,7 +232,7 @@ namespace Ixritix.Launcher.Views;
                 nameScope.Register("RowCancel", rowCancel);
                 // The tooltip is bound rather than fixed, so the item can change the cancel
                 // wording.
-                rowCancel.Bind(ToolTip.TipProperty, new Binding("CancelToolTip"));
+                rowCancel.Bind(ToolTip.TipProperty, new Binding("CancelName"));
                 // No CommandParameter is set here, unlike select and remove, so the cancel command
                 // gets no row item.
                 rowCancel.Bind(Button.CommandProperty, WindowCommand("CancelDownloadCommand"));
@@ -251,7 +249,7 @@ namespace Ixritix.Launcher.Views;
                     Classes = { "secondary" },
                     Text = "on this PC"
                 };
-                onThisPc.Bind(Visual.IsVisibleProperty, new Binding("ShowOnThisPc"));
+                onThisPc.Bind(Visual.IsVisibleProperty, new Binding("KeptOnThisPc"));
                 installState.Children.Add(onThisPc);
 
                 var noInstall = new TextBlock
@@ -259,7 +257,7 @@ namespace Ixritix.Launcher.Views;
                     Classes = { "secondary" },
                     Text = "—"
                 };
-                noInstall.Bind(Visual.IsVisibleProperty, new Binding("ShowNoInstall"));
+                noInstall.Bind(Visual.IsVisibleProperty, new Binding("ShowsNoPlace"));
                 installState.Children.Add(noInstall);
 
                 var trash = new Panel { Classes = { "trash" } };
@@ -281,7 +279,7 @@ namespace Ixritix.Launcher.Views;
 
                 // Added after the grid, so it draws above the row content when selected.
                 var pickbar = new Border { Classes = { "pickbar" } };
-                pickbar.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
+                pickbar.Bind(Visual.IsVisibleProperty, new Binding("Picked"));
                 content.Children.Add(pickbar);
 
                 return root;

@@ -3,7 +3,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Ixritix.Launcher.Services;
+using Ixritix.Launcher.Work;
 using Ixritix.Launcher.ViewModels;
 
 namespace Ixritix.Launcher.Views;

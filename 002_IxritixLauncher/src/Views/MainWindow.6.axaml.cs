@@ -20,43 +20,10 @@ public sealed partial class MainWindow : Window
     public static IDataTemplate TestPilotTemplate { get; } =
         new FuncDataTemplate<object>((_, scope) => BuildTestPilotRow(scope));
 
-    public MainWindow()
-    {
-        InitializeComponent();
-        // Tunnel routing lets the window see Enter before the text box handles it, so Enter in a
-        // form field can run the matching command.
-        AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
-    }
-
     public void FocusServerInput()
     {
-        ServerName.Focus();
-        ServerName.CaretIndex = ServerName.Text?.Length ?? 0;
-    }
-
-    public static async Task<string?> PickFolderAsync(Window owner)
-    {
-        var folder = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
-        {
-            Title = "Choose your Founders Reach",
-            AllowMultiple = false,
-        });
-        var path = folder.FirstOrDefault()?.TryGetLocalPath();
-        // Only a folder that holds the game program counts; a cancelled pick or any other folder
-        // gives null.
-        return Directory.Exists(path) && File.Exists(Path.Combine(path, Inventory.GameProgram)) ? path : null;
-    }
-
-    public static async Task<string?> PickZipAsync(Window owner)
-    {
-        var files = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = "Choose the build you were sent",
-            AllowMultiple = false,
-            FileTypeFilter = [new FilePickerFileType("Build (.zip)") { Patterns = ["*.zip"] }],
-        });
-        // Null when the pick is cancelled or the file has no local path.
-        return files.FirstOrDefault()?.TryGetLocalPath();
+        NewServer.Focus();
+        NewServer.CaretIndex = NewServer.Text?.Length ?? 0;
     }
 
     private static Control BuildTestPilotRow(INameScope scope)
@@ -64,7 +31,7 @@ public sealed partial class MainWindow : Window
         var name = new TextBox
         {
             Name = "TestPilotName",
-            PlaceholderText = "Pilot name",
+            Watermark = "Pilot name",
             VerticalContentAlignment = VerticalAlignment.Center,
         };
         // The row is built in code, so the name is registered in the template scope to keep it
@@ -101,7 +68,7 @@ public sealed partial class MainWindow : Window
         var refusal = new TextBlock { Classes = { "refusal" } };
         refusal.Bind(TextBlock.TextProperty, new Binding("Refusal"));
         // The refusal line takes no space unless the pilot has one.
-        refusal.Bind(Visual.IsVisibleProperty, new Binding("HasRefusal"));
+        refusal.Bind(Visual.IsVisibleProperty, new Binding("ShowsRefusal"));
 
         var panel = new StackPanel
         {
@@ -113,7 +80,7 @@ public sealed partial class MainWindow : Window
         return panel;
     }
 
-    /// <summary>Keyboard support for the source and server forms.</summary>
+    /// <summary>Keyboard support for the server form.</summary>
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // Only Enter is handled, and only while the window's DataContext is the main view model.
@@ -124,20 +91,9 @@ public sealed partial class MainWindow : Window
 
         switch (e.Source as Control)
         {
-            case TextBox { Name: "FoldersPath" }:
-                // Enter in the folder box confirms that source, as the confirm button would.
-                Keyboard.Execute(vm.ConfirmFolderSource);
-                e.Handled = true;
-                break;
-
-            case TextBox { Name: "ZipPath" }:
-                Keyboard.Execute(vm.ConfirmZipSource);
-                e.Handled = true;
-                break;
-
-            // Enter in either server field adds the server.
-            case TextBox { Name: "ServerName" } or TextBox { Name: "ServerAddress" }:
-                Keyboard.Execute(vm.AddServerCommand);
+            // Enter in the server field adds the server.
+            case TextBox { Name: "NewServer" }:
+                vm.AddServerCommand.Execute(null);
                 e.Handled = true;
                 break;
         }

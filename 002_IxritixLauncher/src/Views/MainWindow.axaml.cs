@@ -5,12 +5,6 @@ namespace Ixritix.Launcher.Views;
 
 public sealed partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-        SizeChanged += (_, e) => Fit(e.NewSize.Width);
-    }
-
     private void Fit(double width)
     {
         // Widths under 860 count as narrow, so exactly 860 keeps the normal layout and the 320

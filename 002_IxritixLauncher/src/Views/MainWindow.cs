@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -34,11 +35,11 @@ public sealed partial class MainWindow : Window
     {
         var card = new Button { Margin = new Thickness(0, 0, 12, 0) };
         card.Classes.Add("pick");
-        card.BindClass("picked", ItemBinding("IsPicked"), null);
+        card.BindClass("picked", ItemBinding("Picked"), null);
         // An empty binding passes the card's own item, so the window's pick command learns which
         // product was clicked.
         card.Bind(Button.CommandParameterProperty, new Binding());
-        card.Bind(Button.CommandProperty, WindowBinding("PickCommand"));
+        card.Bind(Button.CommandProperty, WindowBinding("SelectServerCommand"));
 
         var root = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
         card.Content = root;
@@ -64,7 +65,7 @@ public sealed partial class MainWindow : Window
         var chip = new Border { Margin = new Thickness(8, 0, 0, 0), Child = new TextBlock { Text = "MAY BREAK" } };
         Grid.SetColumn(chip, 1);
         chip.Classes.AddRange(new[] { "chip", "amber" });
-        chip.Bind(IsVisibleProperty, ItemBinding("MayBreak"));
+        chip.Bind(IsVisibleProperty, ItemBinding("Unstable"));
         title.Children.Add(chip);
 
         var health = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), RowDefinitions = new RowDefinitions("Auto,Auto") };
@@ -82,7 +83,7 @@ public sealed partial class MainWindow : Window
         var statusText = new TextBlock();
         statusText.Classes.Add("value");
         statusText.BindClass("down", ItemBinding("IsDown"), null);
-        statusText.Bind(TextBlock.TextProperty, ItemBinding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, ItemBinding("HealthText"));
         status.Children.Add(statusText);
         var version = new TextBlock();
         Grid.SetColumn(version, 1);
@@ -90,12 +91,12 @@ public sealed partial class MainWindow : Window
         // The "!" prefix negates IsUp, so the version dims whenever the service is not up, not
         // only when IsDown is true.
         version.BindClass("dim", ItemBinding("!IsUp"), null);
-        version.Bind(TextBlock.TextProperty, ItemBinding("VersionText"));
+        version.Bind(TextBlock.TextProperty, ItemBinding("BuildText"));
         health.Children.Add(version);
-        var summary = new TextBlock();
+        var summary = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         Grid.SetRow(summary, 1); Grid.SetColumn(summary, 1);
         summary.Classes.Add("secondary");
-        summary.Bind(TextBlock.TextProperty, ItemBinding("Summary"));
+        summary.Bind(TextBlock.TextProperty, ItemBinding("Address"));
         health.Children.Add(summary);
 
         // ---- band: size + install / download state ----
@@ -112,7 +113,7 @@ public sealed partial class MainWindow : Window
         var size = new TextBlock();
         size.Classes.AddRange(new[] { "strong", "figure" });
         size.BindClass("dim", ItemBinding("!IsUp"), null);
-        size.Bind(TextBlock.TextProperty, ItemBinding("SizeText"));
+        size.Bind(TextBlock.TextProperty, ItemBinding("PilotsText"));
         line.Children.Add(size);
 
         var installed = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -120,7 +121,7 @@ public sealed partial class MainWindow : Window
         // which one shows depends only on the item's flags, and if two are true at once they
         // overlap.
         Grid.SetColumn(installed, 2);
-        installed.Bind(IsVisibleProperty, ItemBinding("IsInstalled"));
+        installed.Bind(IsVisibleProperty, ItemBinding("ShowsOnThisPc"));
         line.Children.Add(installed);
         var check = new Path { StrokeThickness = 2.2, Data = Geometry.Parse("M3 8.5l3.2 3.2L13 4.8") };
         check.Classes.AddRange(new[] { "glyph", "green" });
@@ -132,36 +133,36 @@ public sealed partial class MainWindow : Window
         var localHint = new TextBlock { FontSize = 16, Text = "on this PC" };
         Grid.SetColumn(localHint, 2);
         localHint.Classes.Add("secondary");
-        localHint.Bind(IsVisibleProperty, ItemBinding("ShowLocalHint"));
+        localHint.Bind(IsVisibleProperty, ItemBinding("KeptOnThisPc"));
         line.Children.Add(localHint);
 
         var download = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         Grid.SetColumn(download, 2);
-        download.Bind(IsVisibleProperty, ItemBinding("CanDownload"));
+        download.Bind(IsVisibleProperty, ItemBinding("ShowsDownload"));
         line.Children.Add(download);
         var arrow = new Path { StrokeThickness = 1.8, Data = Geometry.Parse("M8 2.5v9M4 8l4 4 4-4M3 14h10") };
         arrow.Classes.AddRange(new[] { "glyph", "text" });
         download.Children.Add(arrow);
         var downloadSize = new TextBlock();
         downloadSize.Classes.AddRange(new[] { "strong", "figure" });
-        downloadSize.Bind(TextBlock.TextProperty, ItemBinding("DownloadSizeText"));
+        downloadSize.Bind(TextBlock.TextProperty, ItemBinding("DownloadText"));
         download.Children.Add(downloadSize);
 
         var progress = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         Grid.SetColumn(progress, 2);
-        progress.Bind(IsVisibleProperty, ItemBinding("IsDownloading"));
+        progress.Bind(IsVisibleProperty, ItemBinding("ShowsDownloading"));
         line.Children.Add(progress);
         var progressText = new TextBlock();
         progressText.Classes.AddRange(new[] { "strong", "figure" });
-        progressText.Bind(TextBlock.TextProperty, ItemBinding("ProgressText"));
+        progressText.Bind(TextBlock.TextProperty, ItemBinding("PercentText"));
         progress.Children.Add(progressText);
         var speed = new TextBlock();
         speed.Classes.AddRange(new[] { "secondary", "figure" });
-        speed.Bind(TextBlock.TextProperty, ItemBinding("SpeedText"));
+        speed.Bind(TextBlock.TextProperty, ItemBinding("TimeLeftText"));
         progress.Children.Add(speed);
         var cancel = new Button();
         cancel.Classes.Add("icon");
-        cancel.Bind(ToolTip.TipProperty, ItemBinding("CancelTip"));
+        cancel.Bind(ToolTip.TipProperty, ItemBinding("CancelName"));
         // No CommandParameter is bound, so the window's cancel command gets null and cannot tell
         // from it which card's cancel was pressed.
         cancel.Bind(Button.CommandProperty, WindowBinding("CancelDownloadCommand"));
@@ -170,12 +171,12 @@ public sealed partial class MainWindow : Window
         cancel.Content = cross;
         progress.Children.Add(cancel);
 
-        // DownloadPercent is read on a 0 to 100 scale; the bar clamps values outside that range
+        // TransferPercent is read on a 0 to 100 scale; the bar clamps values outside that range
         // rather than failing.
         var bar = new ProgressBar { Minimum = 0, Maximum = 100, Margin = new Thickness(0, 2, 0, 8) };
         Grid.SetRow(bar, 1);
-        bar.Bind(ProgressBar.ValueProperty, ItemBinding("DownloadPercent"));
-        bar.Bind(IsVisibleProperty, ItemBinding("IsDownloading"));
+        bar.Bind(ProgressBar.ValueProperty, ItemBinding("TransferPercent"));
+        bar.Bind(IsVisibleProperty, ItemBinding("ShowsDownloading"));
         bandGrid.Children.Add(bar);
 
         // ---- overlays: warning tape and pick bar ----
@@ -186,7 +187,7 @@ public sealed partial class MainWindow : Window
         // The tape is registered the same way, by the name it is given above.
         scope.Register("CardTape", tape);
         tape.Classes.Add("tape");
-        tape.Bind(IsVisibleProperty, ItemBinding("MayBreak"));
+        tape.Bind(IsVisibleProperty, ItemBinding("Unstable"));
         root.Children.Add(tape);
 
         // The pick bar is added last, so it draws above the tape when a card is both picked and
@@ -194,7 +195,7 @@ public sealed partial class MainWindow : Window
         var pickBar = new Border();
         Grid.SetRowSpan(pickBar, 2);
         pickBar.Classes.Add("pickbar");
-        pickBar.Bind(IsVisibleProperty, ItemBinding("IsPicked"));
+        pickBar.Bind(IsVisibleProperty, ItemBinding("Picked"));
         root.Children.Add(pickBar);
 
         return card;

@@ -390,7 +390,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 		bool stale = View.LauncherUpdateOffered && View.LauncherNoticeTone == StatusTone.Fail;
 		switch (response.State)
 		{
-			case LauncherLookState.Latest:
+			case LauncherLookState.Same:
 				if (!stale)
 				{
 					View.LauncherUpdateOffered = false;
@@ -399,7 +399,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 				}
 				break;
 
-			case LauncherLookState.Available:
+			case LauncherLookState.Newer:
 				offeredSize = response.Size;
 				updatedSaid = false;
 				if (!stale)
@@ -407,7 +407,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 				View.LauncherUpdateOffered = true;
 				break;
 
-			case LauncherLookState.NoPublished:
+			case LauncherLookState.NotPublished:
 				if (!stale)
 				{
 					View.LauncherUpdateOffered = false;
@@ -416,7 +416,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 				}
 				break;
 
-			case LauncherLookState.Off:
+			case LauncherLookState.SwitchedOff:
 				CouldNotLook("looking is switched off.");
 				break;
 
@@ -517,9 +517,9 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 		if (ReplaceFailure(error) is { } replace)
 			return replace.Cause switch
 			{
-				LauncherReplaceCause.Locked => "the file is in use",
-				LauncherReplaceCause.Permission => "may not write to its folder",
-				LauncherReplaceCause.Blocked => "the system blocked it",
+				LauncherReplaceCause.FileInUse => "the file is in use",
+				LauncherReplaceCause.NoWritePermission => "may not write to its folder",
+				LauncherReplaceCause.BlockedBySystem => "the system blocked it",
 				_ => replace.Reason,
 			};
 
@@ -677,7 +677,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 			// A fetch without a directory keeps the last one found, so later looks still have a
 			// file host.
 			found = result.Directory ?? found;
-			if (result.FromCache)
+			if (!result.Fetched)
 			{
 				Log($"directory: showing the saved copy: {result.FetchError}");
 				warn("The server list did not refresh, so the saved copy shows. Press Refresh to try again.");
@@ -768,11 +768,11 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 		List<(int, string)> pilots = new() { (1, View.Pilot.Name) };
 		pilots.AddRange(View.TestPilots.Select(p => (p.Slot, p.Name)));
 
-		(int, string) bad = pilots.FirstOrDefault(p => PilotNameRule.Refusal(p.Item2) != null);
+		(int, string) bad = pilots.FirstOrDefault(p => GameStart.PilotNameProblem(p.Item2) != null);
 		if (bad.Item2 == null)
 			return pilots;
 
-		Say(StatusTone.Fail, $"{PilotNameRule.Refusal(bad.Item2)} Fix the pilot name, then press {View.PrimaryLabel}.");
+		Say(StatusTone.Fail, $"{GameStart.PilotNameProblem(bad.Item2)}. Fix the pilot name, then press {View.PrimaryLabel}.");
 		return null;
 	}
 
@@ -951,7 +951,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 					SayProgress(StatusTone.Info, $"Downloading build {shortBuild}");
 				return figures;
 
-			case InstallPhase.Preparing:
+			case InstallPhase.Checking:
 				View.Transfer = null;
 				SayProgress(StatusTone.Info, report.BytesTotal == 0
 					? $"Reading build {shortBuild}…"
@@ -1281,7 +1281,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 	private void Apply(ServerRowViewModel row, ServerEntry entry, ServerStatusResult? result)
 	{
 		// No answer yet shows Unknown, not Down.
-		row.Health = result == null ? ServerHealth.Unknown : result.Up ? ServerHealth.Up : ServerHealth.Down;
+		row.Health = result == null ? ServerHealth.Unknown : result.Up ? ServerHealth.Up : ServerHealth.NoAnswer;
 		row.Pilots = result is { Up: true } ? result.Pilots : null;
 		// A server that does not answer keeps the build it was last seen running.
 		row.Build = result is { Up: true } ? result.Build : (row.Build ?? seenBuilds.GetValueOrDefault(entry.Address));

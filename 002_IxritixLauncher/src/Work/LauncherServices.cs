@@ -37,7 +37,7 @@ public sealed partial class LauncherServices
             start.ServerName, start.ServerAddress);
     public TimeSpan LookInterval { get; } = TimeSpan.FromMinutes(5);
     /// <summary>The build on disk, read once.</summary>
-    public string LauncherBuild { get; } = OwnBuild();
+    public string? LauncherBuild { get; } = OwnBuild();
     /// <summary>The executable actually running.</summary>
     public string? RunningPath { get; } = Environment.ProcessPath;
     /// <summary>
