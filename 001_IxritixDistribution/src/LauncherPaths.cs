@@ -327,6 +327,8 @@ internal static class LauncherFileSystem {
 	[DllImport("libc", EntryPoint = "close")]
 	private static extern int Close(int handle);
 
+	private static bool ArmFlags => RuntimeInformation.ProcessArchitecture is Architecture.Arm64 or Architecture.Arm;
+
 	internal static bool IsDiskFull(IOException e) {
 		var hResult = e.HResult & 0xffff;
 		return hResult is 28 // ENOSPC
@@ -380,7 +382,8 @@ internal static class LauncherFileSystem {
 		const int writeOnly = 1;
 		const int create = 1 << 6;
 		const int truncate = 1 << 9;
-		const int nofollow = 1 << 17;
+		// Arm Linux numbers O_DIRECTORY and O_NOFOLLOW two bits lower than x86 does.
+		var nofollow = ArmFlags ? 1 << 15 : 1 << 17;
 		const int close = 1 << 19;
 		// Octal 666, so the process umask decides the final permissions.
 		var handle = OpenPayload(checkedPath, writeOnly | create | truncate | nofollow | close, 0b110110110);
@@ -439,7 +442,7 @@ internal static class LauncherFileSystem {
 
 		// O_DIRECTORY | O_CLOEXEC on Linux. This is needed so that after a rename, the fsync of
 		// the parent directory makes the new entry durable.
-		const int directory = 1 << 16;
+		var directory = ArmFlags ? 1 << 14 : 1 << 16;
 		const int close = 1 << 19;
 		var handle = OpenDirectory(path, directory | close);
 		if (handle < 0)
