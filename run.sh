@@ -41,6 +41,7 @@ launcher)
 		-p:PublishSingleFile=true -p:IncludeNativeLibrariesForSelfExtract=true \
 		-p:InformationalVersion=1.0.0+$2 -p:IncludeSourceRevisionInInformationalVersion=false \
 		-o "run/launcher-$2" -nologo -v q
+	[[ -x $example ]] || dotnet build examples/FileHostExample -o run/example -nologo -v q
 	$example run/store launcher "run/launcher-$2/FoundersReachLauncher" linux
 	;;
 "")
