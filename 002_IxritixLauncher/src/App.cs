@@ -127,6 +127,9 @@ public sealed partial class App : Application
 				},
 
 			Post = action => Dispatcher.UIThread.Post(action),
+
+			// Through the window's top level, so the desktop's own shell opens the default browser.
+			OpenLink = link => window?.Launcher.LaunchUriAsync(link) ?? Task.FromResult(false),
 		});
 
 		window = new MainWindow { DataContext = controller.View };
