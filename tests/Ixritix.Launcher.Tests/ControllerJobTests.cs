@@ -105,8 +105,12 @@ public sealed class ControllerJobTests : IAsyncLifetime
 
         using LauncherController again = await Start();
         ServerRowViewModel added = Assert.Single(again.View.Servers, r => r.Address == silent);
+        again.View.SelectedServer = added;
+        await again.RefreshAsync();
+        Assert.Contains(silent, again.View.Status);
         again.RemoveServer(again.View, added);
-        await Until(() => again.View.Servers.Count == 1);
+        // The status line no longer names the removed server.
+        await Until(() => again.View.Servers.Count == 1 && !again.View.Status.Contains(silent));
         Assert.Equal(address, again.View.Servers[0].Address);
         Assert.Empty(new LauncherSettings(Paths, null).AddedServers);
     }

@@ -1685,6 +1685,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 
 			latest.Remove(server.Address);
 			SyncRows();
+			SayReady();
 		});
 	}
 
