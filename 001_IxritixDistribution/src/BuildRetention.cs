@@ -114,7 +114,7 @@ public sealed class BuildRetention
         // Only folders named as lowercase 40-hex IDs are considered; anything else is left alone.
         return Directory.Exists(root) ? [..Directory.EnumerateDirectories(root).Select(Path.GetFileName).OfType<string>().Where(IsBuildId)] : [];
     }
-    static bool IsBuildId(string id) => id.Length == 40 && id.All(c => char.IsAsciiHexDigit(c) && !char.IsUpper(c));
+    internal static bool IsBuildId(string id) => id.Length == 40 && id.All(c => char.IsAsciiHexDigit(c) && !char.IsUpper(c));
     static void Attempt(Action action, Action<string> log) { try { action(); } catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException) { log?.Invoke("old builds: " + error.Message); } }
 
     void RetryRetired(Action<string> log = null, Action<string, long> removed = null)

@@ -30,7 +30,7 @@ public sealed class Installer
     {
         if (!Directory.Exists(paths.Builds)) return [];
         return Directory.EnumerateDirectories(paths.Builds).Select(Path.GetFileName).OfType<string>()
-            .Where(id => id.Length == 40 && id.All(c => char.IsAsciiHexDigit(c) && !char.IsUpper(c))).ToArray();
+            .Where(BuildRetention.IsBuildId).ToArray();
     }
 
     /// <summary>The bytes still to fetch for a build that is not installed; it falls as chunks arrive.</summary>
@@ -53,12 +53,13 @@ public sealed class Installer
         var manifest = await ReadManifestAsync(filesBase, build, part, reporter, ct);
         var staging = Staging(build, part);
         var files = Path.Combine(staging, "files");
-        await FetchChunksAsync(filesBase, staging, Chunks(manifest.Files), reporter, manifest.Files.Sum(f => f.Size), ct);
+        var bytes = manifest.Files.Sum(f => f.Size);
+        await FetchChunksAsync(filesBase, staging, Chunks(manifest.Files), reporter, bytes, ct);
 
-        reporter.Phase(InstallPhase.Verifying, manifest.Files.Sum(f => f.Size));
+        reporter.Phase(InstallPhase.Verifying, bytes);
         if (Directory.Exists(files)) Directory.Delete(files, true);
         foreach (var file in manifest.Files)
-            await AssembleAsync(file, staging, Path.Combine(files, file.Path), reporter, manifest.Files.Sum(f => f.Size), ct);
+            await AssembleAsync(file, staging, Path.Combine(files, file.Path), reporter, bytes, ct);
 
         reporter.Phase(InstallPhase.Finishing, 0);
         var root = Path.Combine(paths.Build(build), part);
@@ -103,12 +104,13 @@ public sealed class Installer
         if (DistributionJson.Serialize(await ReadManifestAsync(filesBase, build, part, reporter, ct)) != DistributionJson.Serialize(manifest))
             throw new InvalidDataException("The file host holds other files for build " + build + ".");
         var staging = Staging(build, part);
-        await FetchChunksAsync(filesBase, staging, Chunks(damaged), reporter, damaged.Sum(f => f.Size), ct);
-        reporter.Phase(InstallPhase.Verifying, damaged.Sum(f => f.Size));
+        var bytes = damaged.Sum(f => f.Size);
+        await FetchChunksAsync(filesBase, staging, Chunks(damaged), reporter, bytes, ct);
+        reporter.Phase(InstallPhase.Verifying, bytes);
         foreach (var file in damaged)
         {
             var repaired = Path.Combine(staging, "files", file.Path);
-            await AssembleAsync(file, staging, repaired, reporter, damaged.Sum(f => f.Size), ct);
+            await AssembleAsync(file, staging, repaired, reporter, bytes, ct);
             var path = Path.Combine(root, file.Path);
             paths.CreateDirectory(Path.GetDirectoryName(path)!);
             File.Move(repaired, path, true);
