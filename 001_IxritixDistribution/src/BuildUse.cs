@@ -71,14 +71,18 @@ public static class BuildUse
 
     static long StartTicks(Process process) => process.StartTime.ToUniversalTime().Ticks;
 
-    /// <summary>The marker's process still runs, and is the same process, not a later one with its id.</summary>
+    /// <summary>
+    /// The marker's process still runs, and is the same process, not a later one with its id. Each
+    /// process works the start time out on its own, so the times match within a second.
+    /// </summary>
     static bool Running(string marker)
     {
         try
         {
             if (!int.TryParse(Path.GetFileName(marker), NumberStyles.None, CultureInfo.InvariantCulture, out var id)) return false;
             using var process = Process.GetProcessById(id);
-            return !process.HasExited && File.ReadAllText(marker).Trim() == StartTicks(process).ToString(CultureInfo.InvariantCulture);
+            return !process.HasExited && long.TryParse(File.ReadAllText(marker).Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var ticks)
+                && Math.Abs(ticks - StartTicks(process)) < TimeSpan.TicksPerSecond;
         }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException or IOException or System.ComponentModel.Win32Exception)
         {

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace Ixritix.Distribution;
 
 /// <summary>
@@ -31,7 +33,7 @@ public static class Chunker
             while (filled < buffer.Length && (read = stream.Read(buffer, filled, buffer.Length - filled)) > 0) filled += read;
             if (filled == 0) return chunks;
             var bytes = buffer.AsMemory(0, filled);
-            var chunk = new Chunk(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes.Span)).ToLowerInvariant(), filled);
+            var chunk = new Chunk(Convert.ToHexString(SHA256.HashData(bytes.Span)).ToLowerInvariant(), filled);
             cut(chunk, bytes);
             chunks.Add(chunk);
             if (filled < buffer.Length) return chunks;

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Ixritix.Distribution;
 
@@ -88,8 +89,8 @@ public static class DistributionJson
     internal static T Deserialize<T>(string text)
         => JsonSerializer.Deserialize(text, Info<T>()) ?? throw new InvalidDataException("Empty " + typeof(T).Name + ".");
 
-    private static System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> Info<T>()
-        => (System.Text.Json.Serialization.Metadata.JsonTypeInfo<T>)DistributionJsonContext.Default.GetTypeInfo(typeof(T))!;
+    private static JsonTypeInfo<T> Info<T>()
+        => (JsonTypeInfo<T>)DistributionJsonContext.Default.GetTypeInfo(typeof(T))!;
 
     public static void Validate(Manifest manifest)
     {

@@ -51,11 +51,14 @@ public sealed class Installer
         var reporter = new InstallReporter(progress);
         reporter.Phase(InstallPhase.Checking, 0);
         var manifest = await ReadManifestAsync(filesBase, build, part, reporter, ct);
+        // Staging holds chunks/, named by hash, and files/, where the part is put together before
+        // it moves into place.
         var staging = Staging(build, part);
         var files = Path.Combine(staging, "files");
         var bytes = manifest.Files.Sum(f => f.Size);
         await FetchChunksAsync(filesBase, staging, Chunks(manifest.Files), reporter, bytes, ct);
 
+        // Files are joined again on every press, so one half written by an earlier run never counts.
         reporter.Phase(InstallPhase.Verifying, bytes);
         if (Directory.Exists(files)) Directory.Delete(files, true);
         foreach (var file in manifest.Files)
@@ -69,6 +72,7 @@ public sealed class Installer
         if (Directory.Exists(root)) Directory.Delete(root, true);
         Directory.Move(files, root);
         paths.SyncDirectory(paths.Build(build));
+        // The manifest is written last: it is what marks the part as installed.
         paths.AtomicText(root + ".json", DistributionJson.Serialize(manifest));
         Directory.Delete(staging, true);
         if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(staging)!).Any()) Directory.Delete(Path.GetDirectoryName(staging)!);
@@ -152,6 +156,8 @@ public sealed class Installer
             {
                 var path = Path.Combine(folder, chunk.Hash);
                 paths.Check(path);
+                // A kept chunk is resumed from its length, and one already whole is only hashed;
+                // both count as advanced, not as downloaded.
                 await fetcher.FetchAsync(Fetcher.Resolve(filesBase, $"chunks/{chunk.Hash[..2]}/{chunk.Hash}"), path, chunk.Size, chunk.Hash,
                     bytes => { Interlocked.Add(ref done, bytes); reporter.Transferred(bytes); }, p => reporter.Problem(p!), token,
                     bytes => { Interlocked.Add(ref done, bytes); reporter.Advance(bytes); });
@@ -181,12 +187,14 @@ public sealed class Installer
                 await output.FlushAsync(ct);
                 output.Flush(true);
             }
+            // Each chunk was checked as it arrived; the whole file is checked against the manifest too.
             if (Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() != file.Sha256) throw new InvalidDataException("SHA-256 verification failed for " + file.Path + ". Retry the download.");
         }
         catch (IOException e) when (LauncherFileSystem.IsDiskFull(e))
         {
             throw new InstallDiskFullException(assembled, e);
         }
+        // Windows has no execute bit; elsewhere the manifest's flag adds it for everyone.
         if (file.Executable && !OperatingSystem.IsWindows())
             File.SetUnixFileMode(target, File.GetUnixFileMode(target) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
         reporter.Advance(file.Size);

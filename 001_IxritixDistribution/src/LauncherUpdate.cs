@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 
 namespace Ixritix.Distribution;
@@ -153,12 +154,16 @@ public sealed partial class LauncherUpdate
             if (await RecoverAsync(path, ct))
                 return new LauncherUpdateResult(true, path);
 
+            // A leftover candidate is discarded once no journal needs it, so the fetch below always
+            // starts from a path it owns.
+            var update = path + ".update";
+            if (File.Exists(update)) delete(update);
+
             var record = await PublishedAsync(launcherBase, ct);
             var running = await RunningFile(path, ct);
             if (record == null || running == (record.Size, record.Sha256))
                 return new LauncherUpdateResult(false, null);
 
-            var update = path + ".update";
             await fetcher.FetchAsync(Fetcher.Resolve(launcherBase, record.Path), update, record.Size, record.Sha256, received, null, ct);
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(update, File.GetUnixFileMode(path));
@@ -189,7 +194,7 @@ public sealed partial class LauncherUpdate
             text = await fetcher.GetTextAsync(
                 Fetcher.Resolve(launcherBase, $"launcher/{(windows ? "windows" : "linux")}.json"), null, ct);
         }
-        catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)
+        catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
         }

@@ -21,6 +21,9 @@ public sealed class BuildRetentionTests
         using var game = BuildUse.Start(paths.Build(Ids.B), new ProcessStartInfo("/bin/sleep", "30"));
         try
         {
+            // Another launcher reads the game's start time a few milliseconds apart; the game still counts.
+            var marker = Path.Combine(paths.Build(Ids.B), ".in-use", game.Id.ToString());
+            File.WriteAllText(marker, (long.Parse(File.ReadAllText(marker)) + 3 * TimeSpan.TicksPerMillisecond).ToString());
             // A listed server whose build is not known yet keeps every build.
             Assert.Equal(new BuildRetentionResult(0, 0), retention.Run(state, ["localhost", "localhost:1"]));
             Assert.Equal(new BuildRetentionResult(1, 1002), retention.Run(state, ["localhost"]));

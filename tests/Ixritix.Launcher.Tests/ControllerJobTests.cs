@@ -175,6 +175,11 @@ public sealed class ControllerJobTests : IAsyncLifetime
         // Where no file manager opens, the status line names the folder.
         launcher.OpenLogFolder(launcher.View);
         Assert.Equal($"The log folder did not open. It is {Paths.Logs}.", launcher.View.Status);
+
+        // A new start still shows the build the server was last seen running.
+        launcher.Dispose();
+        using LauncherController restarted = await Start();
+        Assert.Equal((ServerHealth.NoAnswer, One), (Assert.Single(restarted.View.Servers).Health, restarted.View.Servers[0].Build));
     }
 
     [Fact]

@@ -76,6 +76,9 @@ public sealed class MainViewModel : ViewModelBase
         Servers.CollectionChanged += (_, e) =>
         {
             // A row's own changes can move it between the lists or change what the picked row says.
+            // A moved row comes in both lists, so it stays subscribed once.
+            foreach (ServerRowViewModel row in e.OldItems ?? Array.Empty<ServerRowViewModel>())
+                row.PropertyChanged -= OnRowChanged;
             foreach (ServerRowViewModel row in e.NewItems ?? Array.Empty<ServerRowViewModel>())
                 row.PropertyChanged += OnRowChanged;
             SyncRows();

@@ -34,6 +34,9 @@ public sealed partial class LauncherController
 			(LauncherSettings loaded, string? unreadable) = await Background(LoadSettings);
 			settings = loaded;
 			warning = unreadable;
+			// Rows of servers that do not answer show the builds they last ran.
+			seenBuilds = new(loaded.LastSeenBuilds!, StringComparer.OrdinalIgnoreCase);
+			seenUnstable = new(loaded.State.LastSeenUnstable, StringComparer.OrdinalIgnoreCase);
 		}
 
 		// Shown once; a later start after a failed one keeps what the pilot typed meanwhile.

@@ -1280,7 +1280,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 
 	private void Apply(ServerRowViewModel row, ServerEntry entry, ServerStatusResult? result)
 	{
-		// No answer yet shows Unknown, not Down.
+		// No answer yet shows Unknown, not NoAnswer.
 		row.Health = result == null ? ServerHealth.Unknown : result.Up ? ServerHealth.Up : ServerHealth.NoAnswer;
 		row.Pilots = result is { Up: true } ? result.Pilots : null;
 		// A server that does not answer keeps the build it was last seen running.
