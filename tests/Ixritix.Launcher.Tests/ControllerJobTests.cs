@@ -179,7 +179,8 @@ public sealed class ControllerJobTests : IAsyncLifetime
         // A new start still shows the build the server was last seen running.
         launcher.Dispose();
         using LauncherController restarted = await Start();
-        Assert.Equal((ServerHealth.NoAnswer, One), (Assert.Single(restarted.View.Servers).Health, restarted.View.Servers[0].Build));
+        ServerRowViewModel seen = Assert.Single(restarted.View.Servers);
+        Assert.Equal((ServerHealth.NoAnswer, One), (seen.Health, seen.Build));
     }
 
     [Fact]

@@ -35,7 +35,7 @@ public sealed partial class LauncherController
 			settings = loaded;
 			warning = unreadable;
 			// Rows of servers that do not answer show the builds they last ran.
-			seenBuilds = new(loaded.LastSeenBuilds!, StringComparer.OrdinalIgnoreCase);
+			seenBuilds = new(loaded.State.LastSeenBuilds!, StringComparer.OrdinalIgnoreCase);
 			seenUnstable = new(loaded.State.LastSeenUnstable, StringComparer.OrdinalIgnoreCase);
 		}
 
