@@ -59,9 +59,9 @@ public sealed record Transfer(long Done, long Total, double BytesPerSecond)
     public double Fraction => Total > 0 ? Math.Clamp((double)Done / Total, 0, 1) : 0;
 
     /// <summary>
-    /// Floored, so 100 shows only once Done reaches Total.
+    /// Floored in whole bytes, so 100 shows only once Done reaches Total, and 29 of 100 shows 29.
     /// </summary>
-    public int Percent => (int)Math.Floor(Fraction * 100);
+    public int Percent => Total > 0 ? (int)(Math.Clamp(Done, 0, Total) * 100 / Total) : 0;
 
     /// <summary>
     /// No known speed gives zero time left.

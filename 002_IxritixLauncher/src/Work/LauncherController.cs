@@ -839,10 +839,10 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 			services.Progressed?.Invoke();
 		}));
 
-		Log($"install {build} from {FilesBase(entry, status)}");
 		try
 		{
 			Uri filesBase = FilesBase(entry, status);
+			Log($"install {build} from {filesBase}");
 			await Task.Run(() => installer.InstallAsync(filesBase, build, services.Part, progress, cancel.Token), cancel.Token);
 			// The stored size is dropped once the build is in place, since nothing remains to
 			// download for it.
