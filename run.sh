@@ -37,7 +37,7 @@ stop) stop ;;
 publish) publish "$2" ;;
 launcher)
 	case $(uname -m) in x86_64) rid=linux-x64 ;; *) rid=linux-arm64 ;; esac
-	dotnet publish 002_IxritixLauncher/FoundersReachLauncher.csproj -c Release -r $rid --self-contained false \
+	dotnet publish Ixritix.Launcher/FoundersReachLauncher.csproj -c Release -r $rid --self-contained false \
 		-p:PublishSingleFile=true -p:IncludeNativeLibrariesForSelfExtract=true \
 		-p:InformationalVersion=1.0.0+$2 -p:IncludeSourceRevisionInInformationalVersion=false \
 		-o "run/launcher-$2" -nologo -v q
@@ -52,7 +52,7 @@ launcher)
 	}
 	export IXRITIX_DIRECTORY_URL=${files}directory.json IXRITIX_LAUNCHER_DATA=$PWD/run/data
 	if [[ -n ${LAUNCHER-} ]]; then exec "$LAUNCHER"; fi
-	exec dotnet run --project 002_IxritixLauncher/FoundersReachLauncher.csproj
+	exec dotnet run --project Ixritix.Launcher/FoundersReachLauncher.csproj
 	;;
 *) sed -n '2,11p' "$0"; exit 2 ;;
 esac

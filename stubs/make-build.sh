@@ -17,7 +17,7 @@ mkdir -p "$work" "$out"
 # Test runs may call this at the same time: one at a time.
 exec 9>"$work/.lock"
 flock 9
-if [[ ! -f $template/.done || -n $(find "$stubs/make-build.sh" "$stubs/server" "$stubs/data" "$stubs/../001_IxritixDistribution" -type f -newer "$template/.done" -not -path '*/bin/*' -not -path '*/obj/*' | head -1) ]]; then
+if [[ ! -f $template/.done || -n $(find "$stubs/make-build.sh" "$stubs/server" "$stubs/data" "$stubs/../Ixritix.Distribution" -type f -newer "$template/.done" -not -path '*/bin/*' -not -path '*/obj/*' | head -1) ]]; then
 	rm -rf "$template"
 	dotnet() { command dotnet "$@" -c Release -nologo -nodeReuse:false --artifacts-path "$work/artifacts" -p:IncludeSourceRevisionInInformationalVersion=false -p:DebugType=none >"$work/build.log" 2>&1 9>&- || { cat "$work/build.log" >&2; exit 1; }; }
 	for name in FoundersReach.Core FoundersReach; do
