@@ -119,7 +119,7 @@ public sealed class BuildRetention
 
     void RetryRetired(Action<string> log = null, Action<string, long> removed = null)
     {
-        foreach (var id in BuildFolders(Retired)) Attempt(() => { using var retired = BuildUse.TryLock(paths, id); if (retired != null && !BuildUse.IsInUse(paths, id)) DeleteRetired(Path.Combine(Retired, id), log, removed); }, log);
+        foreach (var id in BuildFolders(Retired)) Attempt(() => { using var lease = BuildUse.TryLock(paths, id); if (lease != null && !BuildUse.IsInUse(paths, id)) DeleteRetired(Path.Combine(Retired, id), log, removed); }, log);
     }
 
     void DeleteRetired(string path, Action<string> log = null, Action<string, long> removed = null)

@@ -19,9 +19,9 @@ public sealed class InstallDiskFullException : IOException
     private static string FormatMessage(long bytesToFree)
     {
         // Round up, so we always ask the user to free "at least" X GB.
-        var tens = Math.Max(1L, bytesToFree);
+        var bytes = Math.Max(1L, bytesToFree);
         // Counts whole 10,000,000-byte units, so 1,500,000,001 bytes gives 151 and shows 1.51 GB.
-        var gigabytes = Math.Ceiling(tens / 10_000_000.0) / 100.0;
+        var gigabytes = Math.Ceiling(bytes / 10_000_000.0) / 100.0;
         return string.Concat(
             "The disk is full: free ",
             gigabytes.ToString("0.00", CultureInfo.InvariantCulture),

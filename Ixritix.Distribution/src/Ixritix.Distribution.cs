@@ -77,7 +77,7 @@ public sealed class ServerList
   HashSet<string> listed=servers.Select(s=>s.Address).ToHashSet(StringComparer.OrdinalIgnoreCase);
   // The keys are copied to an array first because RemoveServer changes the collection being
   // enumerated.
-  foreach(string path in settings.LastSeenBuilds.Keys.Where(s=>!listed.Contains(s)).ToArray())settings.State.RemoveServer(path);
+  foreach(string server in settings.LastSeenBuilds.Keys.Where(s=>!listed.Contains(s)).ToArray())settings.State.RemoveServer(server);
   await RefreshAsync(ct);return fetched;
  }
  /// <summary>

@@ -56,11 +56,11 @@ public sealed class LauncherPaths {
 		if (path.Equals(Builds, comparison))
 			return Builds;
 		if (path.StartsWith(Builds + Path.DirectorySeparatorChar, comparison)) {
-			var part = path[(Builds.Length + 1)..].Split(Path.DirectorySeparatorChar)[0];
+			var id = path[(Builds.Length + 1)..].Split(Path.DirectorySeparatorChar)[0];
 			// Only a 40-character lowercase hex name counts as a build id. Any other name falls
 			// back to the Root boundary.
-			if (part.Length == 40 && part.All(c => char.IsAsciiHexDigit(c) && !char.IsUpper(c)))
-				return Build(part);
+			if (id.Length == 40 && id.All(c => char.IsAsciiHexDigit(c) && !char.IsUpper(c)))
+				return Build(id);
 		}
 
 		if (path.StartsWith(Staging + Path.DirectorySeparatorChar, comparison)) {
@@ -384,9 +384,9 @@ internal static class LauncherFileSystem {
 		const int truncate = 1 << 9;
 		// Arm Linux numbers O_DIRECTORY and O_NOFOLLOW two bits lower than x86 does.
 		var nofollow = ArmFlags ? 1 << 15 : 1 << 17;
-		const int close = 1 << 19;
+		const int closeOnExec = 1 << 19;
 		// Octal 666, so the process umask decides the final permissions.
-		var handle = OpenPayload(checkedPath, writeOnly | create | truncate | nofollow | close, 0b110110110);
+		var handle = OpenPayload(checkedPath, writeOnly | create | truncate | nofollow | closeOnExec, 0b110110110);
 		if (handle < 0) {
 			var error = Marshal.GetLastPInvokeError();
 			if (error == 40) // ELOOP: a path link appeared after validation.
@@ -443,8 +443,8 @@ internal static class LauncherFileSystem {
 		// O_DIRECTORY | O_CLOEXEC on Linux. This is needed so that after a rename, the fsync of
 		// the parent directory makes the new entry durable.
 		var directory = ArmFlags ? 1 << 14 : 1 << 16;
-		const int close = 1 << 19;
-		var handle = OpenDirectory(path, directory | close);
+		const int closeOnExec = 1 << 19;
+		var handle = OpenDirectory(path, directory | closeOnExec);
 		if (handle < 0)
 			throw DirectorySyncError(path);
 		try {

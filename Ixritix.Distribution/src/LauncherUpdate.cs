@@ -437,9 +437,9 @@ public sealed partial class LauncherUpdate
     // Exact, case-sensitive names keep unrelated files out of the cleanup set.
     private void Sweep(string path)
     {
-        foreach (var exact in new[] { ".old", ".old.pending", ".restore" })
+        foreach (var suffix in new[] { ".old", ".old.pending", ".restore" })
             // Leaving an interrupted scratch is safer than failing recovery.
-            try { delete(path + exact); }
+            try { delete(path + suffix); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 

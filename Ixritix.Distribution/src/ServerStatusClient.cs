@@ -60,7 +60,7 @@ public class StatusClient
 
         List<Task<ServerStatusResult>> attempts = [];
         Exception? fault = null;
-        ServerStatusResult self = new(false, null, 0, 0, 0, null, TimeSpan.Zero, "No answer");
+        ServerStatusResult result = new(false, null, 0, 0, 0, null, TimeSpan.Zero, "No answer");
         try
         {
             // Ask the addresses the name stands for at the same time: an address that does not
@@ -69,22 +69,22 @@ public class StatusClient
                 ? [literal]
                 : await ResolveAsync(target.Host, deadline.Token).ConfigureAwait(false);
 
-            IPAddress[] endpoints = resolved
+            IPAddress[] addresses = resolved
                 .Where(ip => ip.AddressFamily is AddressFamily.InterNetwork or AddressFamily.InterNetworkV6)
                 .Distinct()
                 .ToArray();
-            if (endpoints.Length == 0)
+            if (addresses.Length == 0)
             {
                 return new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "Name not found");
             }
-            if (LocalOnly.Enabled && endpoints.Any(ip => !LocalOnly.IsLoopback(ip.ToString())))
+            if (LocalOnly.Enabled && addresses.Any(ip => !LocalOnly.IsLoopback(ip.ToString())))
             {
                 return new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "Local only allows servers on this computer");
             }
 
             ulong nonce = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(sizeof(ulong)));
             byte[] query = [9, .. ServerStatus.EncodeQuery(nonce)];
-            attempts.AddRange(endpoints.Select(ip =>
+            attempts.AddRange(addresses.Select(ip =>
                 AskEndpoint(new IPEndPoint(ip, target.Port), query, nonce, deadline.Token)));
             List<Task<ServerStatusResult>> pending = attempts.ToList();
             while (pending.Count > 0)
@@ -94,27 +94,27 @@ public class StatusClient
                 ServerStatusResult answer = await done.ConfigureAwait(false);
                 if (answer.Up)
                 {
-                    self = answer;
+                    result = answer;
                     break;
                 }
             }
-            if (!self.Up)
+            if (!result.Up)
             {
-                self = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "No answer");
+                result = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "No answer");
             }
         }
         catch (SocketException ex) when (
             ex.SocketErrorCode is SocketError.HostNotFound or SocketError.TryAgain or SocketError.NoData)
         {
-            self = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "Name not found");
+            result = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "Name not found");
         }
         catch (SocketException)
         {
-            self = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "Cannot reach server");
+            result = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "Cannot reach server");
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            self = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "No answer");
+            result = new ServerStatusResult(false, null, 0, 0, 0, null, TimeSpan.Zero, "No answer");
         }
         catch (Exception ex)
         {
@@ -130,7 +130,7 @@ public class StatusClient
         {
             ExceptionDispatchInfo.Capture(fault).Throw();
         }
-        return self;
+        return result;
     }
 
     /// <summary>The name lookup; overridable. Results keep the order resolution gave them.</summary>

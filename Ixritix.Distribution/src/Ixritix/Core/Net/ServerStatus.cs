@@ -86,9 +86,9 @@ public sealed record ServerStatus(
         return r;
     }
 
-    public static void WriteNonce(Span<byte> reply, ulong nonce) {
+    public static void WriteNonce(Span<byte> datagram, ulong nonce) {
         // The slice throws if the span is shorter than HeaderSize.
-        BinaryPrimitives.WriteUInt64LittleEndian(reply[5..13], nonce);
+        BinaryPrimitives.WriteUInt64LittleEndian(datagram[5..HeaderSize], nonce);
     }
 
     /// <summary>
