@@ -18,7 +18,7 @@ public static class GameStart
 		if (name != name.Trim()) return "Remove spaces at the start or end";
 		// Reached for any other rejection by PilotName.IsValid, which this message assumes is a
 		// length over 20.
-		return $"Use at most {20} characters";
+		return $"Use at most {PilotName.MaxCharacters} characters";
 	}
 
 	/// <summary>

@@ -51,12 +51,11 @@ public static class LocalOnly
             MaxConnectionsPerServer = int.MaxValue,
             ConnectCallback = (context, ct) => connector.ConnectAsync(context.DnsEndPoint, ct),
         };
-        var client = new HttpClient(new TargetGuard(handler))
+        return new HttpClient(new TargetGuard(handler))
         {
             DefaultRequestVersion = HttpVersion.Version11,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionExact,
         };
-        return client;
     }
 
     private sealed class TargetGuard : DelegatingHandler

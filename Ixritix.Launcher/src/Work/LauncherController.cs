@@ -1105,8 +1105,7 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 
 		SyncRows();
 		// The entry is found by reference, which SyncRows just put into entries.
-		KeyValuePair<ServerRowViewModel, ServerEntry> shown = entries.First(p => p.Value == entry);
-		ServerRowViewModel row = shown.Key;
+		ServerRowViewModel row = entries.First(p => p.Value == entry).Key;
 		View.SelectedServer = row;
 		Say(StatusTone.Info, $"Asking {row.Name}…");
 		await Ask(row, entry, entry.Address);
