@@ -1259,11 +1259,11 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 
 			// Each row is inserted or moved to index i, so after the loop the first entries in the
 			// window follow the list's order and any surplus sits at the end.
-			int current = View.Servers.IndexOf(row);
-			if (current < 0)
+			int index = View.Servers.IndexOf(row);
+			if (index < 0)
 				View.Servers.Insert(i, row);
-			else if (current != i)
-				View.Servers.Move(current, i);
+			else if (index != i)
+				View.Servers.Move(index, i);
 		}
 
 		// Rows left after the last list entry belong to servers that are no longer listed.
@@ -1297,8 +1297,8 @@ public sealed partial class LauncherController : ILauncherActions, IDisposable
 	/// Where files come from: the address the server answered with, else the
 	/// server list's file host for that server.
 	/// </summary>
-	private Uri FilesBase(ServerEntry entry, ServerStatusResult? latest) =>
-		latest?.FilesUrl is { } url ? new Uri(url) : list!.FilesBaseFor(entry);
+	private Uri FilesBase(ServerEntry entry, ServerStatusResult? status) =>
+		status?.FilesUrl is { } url ? new Uri(url) : list!.FilesBaseFor(entry);
 
 	private void ShowInstall(ServerRowViewModel row)
 	{

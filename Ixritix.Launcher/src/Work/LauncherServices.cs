@@ -54,10 +54,10 @@ public sealed partial class LauncherServices
     /// </summary>
     static void OpenInFileManager(string folder)
     {
-        var process = new ProcessStartInfo("explorer.exe");
-        process.ArgumentList.Add(folder);
-        process.UseShellExecute = false;
-        Process.Start(process)?.Dispose();
+        var startInfo = new ProcessStartInfo("explorer.exe");
+        startInfo.ArgumentList.Add(folder);
+        startInfo.UseShellExecute = false;
+        Process.Start(startInfo)?.Dispose();
     }
     /// <summary>
     /// Opened through the shell so the system's default handler takes the link. The result is
@@ -65,9 +65,9 @@ public sealed partial class LauncherServices
     /// </summary>
     static Task<bool> OpenInBrowser(Uri link)
     {
-        var process = new ProcessStartInfo(link.AbsoluteUri);
-        process.UseShellExecute = true;
-        Process.Start(process)?.Dispose();
+        var startInfo = new ProcessStartInfo(link.AbsoluteUri);
+        startInfo.UseShellExecute = true;
+        Process.Start(startInfo)?.Dispose();
         return Task.FromResult(true);
     }
     public TimeProvider Clock { get; } = TimeProvider.System;
