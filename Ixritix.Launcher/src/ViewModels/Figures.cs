@@ -8,7 +8,7 @@ public static class Figures
     /// <summary>
     /// Invariant culture keeps "1.5 MB" with a point whatever the system language.
     /// </summary>
-    private static readonly CultureInfo Text = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <summary>A git commit, short, the way people read it.</summary>
     public static string ShortBuild(string commit) => commit.Length > 7 ? commit[..7] : commit;
@@ -19,11 +19,11 @@ public static class Figures
     /// </summary>
     public static string Bytes(long bytes) => bytes switch
     {
-        >= 1_000_000_000 => (bytes / 1e9).ToString("0.00", Text) + " GB",
-        >= 10_000_000 => (bytes / 1e6).ToString("0", Text) + " MB",
-        >= 1_000_000 => (bytes / 1e6).ToString("0.0", Text) + " MB",
-        >= 1000 => (bytes / 1000.0).ToString("0", Text) + " kB",
-        _ => bytes.ToString(Text) + " B",
+        >= 1_000_000_000 => (bytes / 1e9).ToString("0.00", Invariant) + " GB",
+        >= 10_000_000 => (bytes / 1e6).ToString("0", Invariant) + " MB",
+        >= 1_000_000 => (bytes / 1e6).ToString("0.0", Invariant) + " MB",
+        >= 1000 => (bytes / 1000.0).ToString("0", Invariant) + " kB",
+        _ => bytes.ToString(Invariant) + " B",
     };
 
     /// <summary>Like <see cref="Bytes"/> but never wrapped: a non-breaking space keeps "340 MB" together.</summary>
@@ -35,8 +35,8 @@ public static class Figures
     /// </summary>
     public static string Speed(double bytesPerSecond) =>
         bytesPerSecond < 1_000_000
-            ? (bytesPerSecond / 1000).ToString("0", Text) + " kB/s"
-            : (bytesPerSecond / 1e6).ToString("0.0", Text) + " MB/s";
+            ? (bytesPerSecond / 1000).ToString("0", Invariant) + " kB/s"
+            : (bytesPerSecond / 1e6).ToString("0.0", Invariant) + " MB/s";
 
     /// <summary>
     /// Rounds up, so 0.2 s reads "1 s left" and 61 s reads "2 min left"; from an hour on, hours are

@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     {
         InitializeComponent();
         // Each list gets the template built in code for its rows.
-        ServerCards.ItemTemplate = AppCardTemplate;
+        ServerCards.ItemTemplate = ServerCardTemplate;
         HostServers.ItemTemplate = AddedServers.ItemTemplate = CreateServerRowTemplate();
         TestPilots.ItemTemplate = TestPilotTemplate;
 #if DEBUG

@@ -10,7 +10,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Ixritix.Distribution;
 using Ixritix.Launcher.ViewModels;
-using Glyph = Avalonia.Controls.Shapes.Path;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Ixritix.Launcher.Views;
 
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
         var remove = new Button
         {
             Classes = { "icon" },
-            Content = new Glyph
+            Content = new Path
             {
                 Classes = { "glyph" },
                 Data = Geometry.Parse("M2.5 4h11M6 4V2.5h4V4M4 4l.7 9.5h6.6L12 4M6.6 6.5v5M9.4 6.5v5"),

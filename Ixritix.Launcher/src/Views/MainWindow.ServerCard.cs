@@ -9,15 +9,15 @@ using Avalonia.Media;
 
 namespace Ixritix.Launcher.Views;
 
-/// <summary>The pickable product card on the main window: name and "may break" chip, the health line, and a band
-/// that shows the install state or the running download (progress, speed, cancel).</summary>
+/// <summary>The pickable server card on the main window: name and "may break" chip, the health line, and a band
+/// that shows the install state or the running download (progress, time left, cancel).</summary>
 public sealed partial class MainWindow : Window
 {
     /// <summary>
     /// One shared template builds a fresh card for each item; the builder only uses the name scope
     /// it is given, so no state carries over between cards.
     /// </summary>
-    private static readonly FuncDataTemplate<object> AppCardTemplate = new((_, scope) => BuildAppCard(scope));
+    private static readonly FuncDataTemplate<object> ServerCardTemplate = new((_, scope) => BuildServerCard(scope));
 
     private static Binding ItemBinding(string path) => new(path);
 
@@ -28,10 +28,10 @@ public sealed partial class MainWindow : Window
     };
 
     /// <summary>
-    /// Row 0 holds the name, chip and health lines; row 1 holds the band with size, install state
+    /// Row 0 holds the name, chip and health lines; row 1 holds the band with pilots, install state
     /// and download progress. The overlays span both rows.
     /// </summary>
-    private static Control BuildAppCard(INameScope scope)
+    private static Control BuildServerCard(INameScope scope)
     {
         var card = new Button { Margin = new Thickness(0, 0, 12, 0) };
         card.Classes.Add("pick");
@@ -93,13 +93,13 @@ public sealed partial class MainWindow : Window
         version.BindClass("dim", ItemBinding("!IsUp"), null);
         version.Bind(TextBlock.TextProperty, ItemBinding("BuildText"));
         health.Children.Add(version);
-        var summary = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-        Grid.SetRow(summary, 1); Grid.SetColumn(summary, 1);
-        summary.Classes.Add("secondary");
-        summary.Bind(TextBlock.TextProperty, ItemBinding("Address"));
-        health.Children.Add(summary);
+        var address = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        Grid.SetRow(address, 1); Grid.SetColumn(address, 1);
+        address.Classes.Add("secondary");
+        address.Bind(TextBlock.TextProperty, ItemBinding("Address"));
+        health.Children.Add(address);
 
-        // ---- band: size + install / download state ----
+        // ---- band: pilots + install / download state ----
         var band = new Border();
         Grid.SetRow(band, 1);
         band.Classes.AddRange(new[] { "band", "cardband" });
@@ -110,11 +110,11 @@ public sealed partial class MainWindow : Window
 
         var line = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), VerticalAlignment = VerticalAlignment.Center };
         bandGrid.Children.Add(line);
-        var size = new TextBlock();
-        size.Classes.AddRange(new[] { "strong", "figure" });
-        size.BindClass("dim", ItemBinding("!IsUp"), null);
-        size.Bind(TextBlock.TextProperty, ItemBinding("PilotsText"));
-        line.Children.Add(size);
+        var pilotCount = new TextBlock();
+        pilotCount.Classes.AddRange(new[] { "strong", "figure" });
+        pilotCount.BindClass("dim", ItemBinding("!IsUp"), null);
+        pilotCount.Bind(TextBlock.TextProperty, ItemBinding("PilotsText"));
+        line.Children.Add(pilotCount);
 
         var installed = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         // The installed mark, local hint, download offer and progress all sit in the same column;
@@ -156,10 +156,10 @@ public sealed partial class MainWindow : Window
         progressText.Classes.AddRange(new[] { "strong", "figure" });
         progressText.Bind(TextBlock.TextProperty, ItemBinding("PercentText"));
         progress.Children.Add(progressText);
-        var speed = new TextBlock();
-        speed.Classes.AddRange(new[] { "secondary", "figure" });
-        speed.Bind(TextBlock.TextProperty, ItemBinding("TimeLeftText"));
-        progress.Children.Add(speed);
+        var timeLeft = new TextBlock();
+        timeLeft.Classes.AddRange(new[] { "secondary", "figure" });
+        timeLeft.Bind(TextBlock.TextProperty, ItemBinding("TimeLeftText"));
+        progress.Children.Add(timeLeft);
         var cancel = new Button();
         cancel.Classes.Add("icon");
         cancel.Bind(ToolTip.TipProperty, ItemBinding("CancelName"));
